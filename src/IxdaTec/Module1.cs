@@ -18,7 +18,7 @@ namespace RDS_Updater
         // Vars
         private static uint WM_QUIT = 0x12;
         private static uint WM_CLOSE = 0x10;
-        private static string UpdateConnectionString = "https://updates.example/rds/Update.txt";
+        private static string UpdateConnectionString = Environment.GetEnvironmentVariable("RDS_UPDATE_URL") ?? "https://updates.example/rds/Update.txt";
         private static string UpdateEXEFileLink;
         private static string LatestVersion;
 
@@ -57,10 +57,10 @@ namespace RDS_Updater
 
         // WIN API
         [DllImport("User32", EntryPoint = "FindWindowA", CharSet = CharSet.Ansi, SetLastError = true, ExactSpelling = true)]
-        private static extern IntPtr FindWindow([MarshalAs(UnmanagedType.VBByRefStr)] ref string lpClassName, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lpWindowName);
+        private static extern IntPtr FindWindow(string lpClassName, string lpWindowName);
 
         [DllImport("user32", EntryPoint = "FindWindowEx", CharSet = CharSet.Auto, SetLastError = true)]
-        private static extern int FindWindowEx(int parentHandle, int childAfter, [MarshalAs(UnmanagedType.VBByRefStr)] ref string lclassName, [MarshalAs(UnmanagedType.VBByRefStr)] ref string windowTitle);
+        private static extern int FindWindowEx(int parentHandle, int childAfter, string lclassName, string windowTitle);
 
         [DllImport("user32", EntryPoint = "PostMessage", CharSet = CharSet.Auto, SetLastError = true)]
         private static extern bool PostMessage(int hwnd, uint message, int wParam, int lParam);
@@ -207,7 +207,7 @@ namespace RDS_Updater
                         {
                             string className = null;
                             string windowTitle = "RDS Shadow";
-                            while (FindWindow(ref className, ref windowTitle) != IntPtr.Zero)
+                            while (FindWindow(className, windowTitle) != IntPtr.Zero)
                             {
                                 Console.Write(".");
                                 Thread.Sleep(25);
@@ -264,7 +264,7 @@ namespace RDS_Updater
 
                     string className = null;
                     string windowTitle = "RDS Shadow";
-                    while (FindWindow(ref className, ref windowTitle) == IntPtr.Zero)
+                    while (FindWindow(className, windowTitle) == IntPtr.Zero)
                     {
                         LoadingCounter = checked(LoadingCounter + 1L);
                         Console.Write(".");
@@ -304,7 +304,7 @@ namespace RDS_Updater
             {
                 // Посмотреть запущена ли программа
                 string className = null;
-                if (FindWindow(ref className, ref Title) == IntPtr.Zero)
+                if (FindWindow(className, Title) == IntPtr.Zero)
                 {
                     return 0;
                 }
@@ -313,7 +313,7 @@ namespace RDS_Updater
                 int parentHandle = 0;
                 int childHandle = 0;
                 className = null;
-                var hw = FindWindowEx(parentHandle, childHandle, ref className, ref Title);
+                var hw = FindWindowEx(parentHandle, childHandle, className, Title);
 
                 // Закрыть приложение
                 if (PostMessage(hw, WM_CLOSE, 0, 0))
@@ -389,7 +389,7 @@ namespace RDS_Updater
 
                 string className = null;
                 string windowTitle = "RDS Shadow";
-                while (FindWindow(ref className, ref windowTitle) == IntPtr.Zero)
+                while (FindWindow(className, windowTitle) == IntPtr.Zero)
                 {
                     LoadingCounter = checked(LoadingCounter + 1L);
                     Console.Write(".");

@@ -1,0 +1,128 @@
+// Stand-in for the Visual Basic runtime (Microsoft.VisualBasic.dll), which Debian's Mono lacks:
+// only the members that RDS_Updater calls, with Visual Basic's behaviour (1-based positions, Nothing as "").
+using System;
+using System.Globalization;
+using System.IO;
+using System.Reflection;
+using System.Windows.Forms;
+
+[assembly: AssemblyVersion("10.0.0.0")]
+
+namespace Microsoft.VisualBasic
+{
+    public enum CompareMethod { Binary = 0, Text = 1 }
+    public enum MsgBoxStyle { OkOnly = 0 }
+    public enum MsgBoxResult { Ok = 1 }
+
+    public sealed class Constants
+    {
+        public const CompareMethod vbBinaryCompare = CompareMethod.Binary;
+    }
+
+    public sealed class Strings
+    {
+        public static string Mid(string str, int Start)
+        {
+            if (Start < 1) throw new ArgumentException("Start");
+            if (str == null) return null;
+            return Start > str.Length ? "" : str.Substring(Start - 1);
+        }
+
+        public static int InStr(string String1, string String2, CompareMethod Compare = CompareMethod.Binary)
+        {
+            if (string.IsNullOrEmpty(String1)) return 0;
+            if (string.IsNullOrEmpty(String2)) return 1;
+            return String1.IndexOf(String2, Compare == CompareMethod.Text ? StringComparison.CurrentCultureIgnoreCase : StringComparison.Ordinal) + 1;
+        }
+
+        public static string Replace(string Expression, string Find, string Replacement, int Start = 1, int Count = -1, CompareMethod Compare = CompareMethod.Binary)
+        {
+            if (Start < 1 || Count < -1) throw new ArgumentException("Start, Count");
+            if (string.IsNullOrEmpty(Expression) || Start > Expression.Length) return null;
+            var text = Expression.Substring(Start - 1);
+            if (string.IsNullOrEmpty(Find) || Count == 0) return text;
+            var comparison = Compare == CompareMethod.Text ? StringComparison.CurrentCultureIgnoreCase : StringComparison.Ordinal;
+            var result = new System.Text.StringBuilder();
+            int from = 0, at;
+            for (int done = 0; (Count == -1 || done < Count) && (at = text.IndexOf(Find, from, comparison)) >= 0; done++)
+            {
+                result.Append(text, from, at - from).Append(Replacement);
+                from = at + Find.Length;
+            }
+            return result.Append(text, from, text.Length - from).ToString();
+        }
+    }
+
+    public sealed class Interaction
+    {
+        public static MsgBoxResult MsgBox(object Prompt, MsgBoxStyle Buttons = MsgBoxStyle.OkOnly, object Title = null)
+        {
+            var caption = Title == null ? Assembly.GetEntryAssembly().GetName().Name : Title.ToString();
+            return (MsgBoxResult)MessageBox.Show(Prompt == null ? "" : Prompt.ToString(), caption, (MessageBoxButtons)((int)Buttons & 7));
+        }
+    }
+}
+
+namespace Microsoft.VisualBasic.CompilerServices
+{
+    [AttributeUsage(AttributeTargets.Class)]
+    public sealed class StandardModuleAttribute : Attribute { }
+
+    public sealed class Operators
+    {
+        public static int CompareString(string Left, string Right, bool TextCompare)
+        {
+            int result = TextCompare
+                ? string.Compare(Left ?? "", Right ?? "", CultureInfo.CurrentCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreKanaType | CompareOptions.IgnoreWidth)
+                : string.CompareOrdinal(Left ?? "", Right ?? "");
+            return Math.Sign(result);
+        }
+    }
+
+    public sealed class Conversions
+    {
+        public static int ToInteger(string Value)
+        {
+            if (Value == null) return 0;
+            double number;
+            if (!double.TryParse(Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out number))
+                throw new InvalidCastException("Conversion from string \"" + Value + "\" to type 'Integer' is not valid.");
+            return checked((int)Math.Round(number));
+        }
+
+        public static char ToChar(string Value)
+        {
+            return string.IsNullOrEmpty(Value) ? '\0' : Value[0];
+        }
+    }
+}
+
+namespace Microsoft.VisualBasic.ApplicationServices
+{
+    public class AssemblyInfo
+    {
+        private readonly Assembly assembly;
+
+        public AssemblyInfo(Assembly currentAssembly)
+        {
+            assembly = currentAssembly;
+        }
+
+        public string DirectoryPath
+        {
+            get { return Path.GetDirectoryName(assembly.Location); }
+        }
+    }
+
+    public class ApplicationBase
+    {
+        public AssemblyInfo Info
+        {
+            get { return new AssemblyInfo(Assembly.GetEntryAssembly()); }
+        }
+    }
+
+    public class ConsoleApplicationBase : ApplicationBase
+    {
+    }
+}
