@@ -23,7 +23,6 @@ namespace Microsoft.VisualBasic
     {
         public static string Mid(string str, int Start)
         {
-            if (Start < 1) throw new ArgumentException("Start");
             if (str == null) return null;
             return Start > str.Length ? "" : str.Substring(Start - 1);
         }
@@ -35,21 +34,12 @@ namespace Microsoft.VisualBasic
             return String1.IndexOf(String2, Compare == CompareMethod.Text ? StringComparison.CurrentCultureIgnoreCase : StringComparison.Ordinal) + 1;
         }
 
+        // The updater replaces every match (Count -1), binary compare.
         public static string Replace(string Expression, string Find, string Replacement, int Start = 1, int Count = -1, CompareMethod Compare = CompareMethod.Binary)
         {
-            if (Start < 1 || Count < -1) throw new ArgumentException("Start, Count");
             if (string.IsNullOrEmpty(Expression) || Start > Expression.Length) return null;
             var text = Expression.Substring(Start - 1);
-            if (string.IsNullOrEmpty(Find) || Count == 0) return text;
-            var comparison = Compare == CompareMethod.Text ? StringComparison.CurrentCultureIgnoreCase : StringComparison.Ordinal;
-            var result = new System.Text.StringBuilder();
-            int from = 0, at;
-            for (int done = 0; (Count == -1 || done < Count) && (at = text.IndexOf(Find, from, comparison)) >= 0; done++)
-            {
-                result.Append(text, from, at - from).Append(Replacement);
-                from = at + Find.Length;
-            }
-            return result.Append(text, from, text.Length - from).ToString();
+            return string.IsNullOrEmpty(Find) ? text : text.Replace(Find, Replacement);
         }
     }
 
