@@ -33,14 +33,6 @@ namespace Microsoft.VisualBasic
             if (string.IsNullOrEmpty(String2)) return 1;
             return String1.IndexOf(String2, Compare == CompareMethod.Text ? StringComparison.CurrentCultureIgnoreCase : StringComparison.Ordinal) + 1;
         }
-
-        // The updater replaces every match (Count -1), binary compare.
-        public static string Replace(string Expression, string Find, string Replacement, int Start = 1, int Count = -1, CompareMethod Compare = CompareMethod.Binary)
-        {
-            if (string.IsNullOrEmpty(Expression) || Start > Expression.Length) return null;
-            var text = Expression.Substring(Start - 1);
-            return string.IsNullOrEmpty(Find) ? text : text.Replace(Find, Replacement);
-        }
     }
 
     public sealed class Interaction
@@ -71,15 +63,6 @@ namespace Microsoft.VisualBasic.CompilerServices
 
     public sealed class Conversions
     {
-        public static int ToInteger(string Value)
-        {
-            if (Value == null) return 0;
-            double number;
-            if (!double.TryParse(Value, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out number))
-                throw new InvalidCastException("Conversion from string \"" + Value + "\" to type 'Integer' is not valid.");
-            return checked((int)Math.Round(number));
-        }
-
         public static char ToChar(string Value)
         {
             return string.IsNullOrEmpty(Value) ? '\0' : Value[0];

@@ -24,16 +24,20 @@ static Window find_by_title(Display *display, Window window, const char *title)
     return found;
 }
 
+/* One connection for the process: under load, Xvfb drops a starting client while others connect and close. */
+static Display *open_display(void)
+{
+    static Display *display;
+    if (!display && (display = XOpenDisplay(NULL))) XSetErrorHandler(ignore_error);
+    return display;
+}
+
 /* The class name is not compared: the updater passes none. */
 static Window find_window(const char *title)
 {
-    Display *display = XOpenDisplay(NULL);
-    Window found;
+    Display *display = open_display();
     if (!display || !title) return 0;
-    XSetErrorHandler(ignore_error);
-    found = find_by_title(display, DefaultRootWindow(display), title);
-    XCloseDisplay(display);
-    return found;
+    return find_by_title(display, DefaultRootWindow(display), title);
 }
 
 void *FindWindowA(const char *class_name, const char *window_name)
@@ -50,8 +54,7 @@ int PostMessage(int window, unsigned int message, int wparam, int lparam)
 {
     Display *display;
     XEvent event;
-    if (message != WM_CLOSE || !(display = XOpenDisplay(NULL))) return 0;
-    XSetErrorHandler(ignore_error);
+    if (message != WM_CLOSE || !(display = open_display())) return 0;
     memset(&event, 0, sizeof event);
     event.xclient.type = ClientMessage;
     event.xclient.window = window;
@@ -60,6 +63,6 @@ int PostMessage(int window, unsigned int message, int wparam, int lparam)
     event.xclient.data.l[0] = XInternAtom(display, "WM_DELETE_WINDOW", False);
     event.xclient.data.l[1] = CurrentTime;
     XSendEvent(display, window, False, NoEventMask, &event);
-    XCloseDisplay(display);
+    XFlush(display);
     return 1;
 }

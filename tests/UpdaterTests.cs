@@ -1,9 +1,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 // Runs out/app/RDS_Updater.exe (stubs/build) under mono as a user does, each test in a folder of its own
@@ -54,6 +57,25 @@ public class UpdaterTests : IDisposable
         return $"http://127.0.0.1:{port}/Update.txt";
     }
 
+    // Points Update.txt at a server that sends half of RDS Shadow.exe, then resets the connection.
+    void BreakDownload()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var file = File.ReadAllBytes(Path.Combine(server, "RDS Shadow.exe"));
+        File.WriteAllText(Path.Combine(server, "Update.txt"), $"2.0.0.0#14.12.2026#http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/RDS%20Shadow.exe");
+        Task.Run(() =>
+        {
+            var client = listener.AcceptSocket();
+            client.Receive(new byte[4096]);
+            client.Send(Encoding.ASCII.GetBytes($"HTTP/1.0 200 OK\r\nContent-Length: {file.Length}\r\n\r\n"));
+            client.Send(file, file.Length / 2, SocketFlags.None);
+            Thread.Sleep(1000);
+            client.LingerState = new LingerOption(true, 0);
+            client.Close();
+        });
+    }
+
     // Runs the updater with stdin kept open until it exits; ends what it started and returns its output.
     string Run(string url, string input, params string[] args)
     {
@@ -90,6 +112,10 @@ public class UpdaterTests : IDisposable
         var path = OldRdsShadow();
         var old = Process.Start("mono", $"\"{path}\"");
         for (int i = 0; i < 100 && FindWindowA(null, "RDS Shadow") == IntPtr.Zero; i++) Thread.Sleep(100);
+        var url = Serve("2.0.0.0");
+        BreakDownload();
+        Assert.Contains("Обновление небыло загружено. Выход", Run(url, "", "-" + path));
+        Assert.Equal("1.0.0.0", FileVersionInfo.GetVersionInfo(path).FileVersion);
         var output = Run(Serve("2.0.0.0"), "", "-" + path);
         Assert.Contains("\nЗакрыто\n", output);
         Assert.Contains("Обновление прошло успешно. Выход", output);
@@ -104,6 +130,7 @@ public class UpdaterTests : IDisposable
         var output = Run(Serve("1.0.0.0"), "");
         Assert.Contains("Версия файла: 1.0.0.0", output);
         Assert.Contains("Обновлений не обнаружено. Выход", output);
+        Assert.Contains("Обновлений не обнаружено. Выход", Run(Serve("0.9.9.10"), "")); // older, though "09910" > "1000" without the dots
     }
 
     [Fact]
@@ -116,6 +143,9 @@ public class UpdaterTests : IDisposable
     [Fact]
     public void DownloadsRdsShadowBesideTheUpdaterAndStartsIt()
     {
+        var url = Serve("2.0.0.0");
+        BreakDownload();
+        Assert.Contains("Ошибка при загрузки файла. Выход", Run(url, "D\n"));
         var output = Run(Serve("2.0.0.0"), "D\n");
         Assert.Equal("2.0.0.0", FileVersionInfo.GetVersionInfo(Path.Combine(app, "RDS Shadow.exe")).FileVersion);
         Assert.Contains("Запуск приложения: ", output);

@@ -85,7 +85,7 @@ namespace RDS_Updater
             {
                 // Получаем путь для запуска из параметров запуска
                 AppPath = Strings.Mid(args[1], 2);
-                pathFound = true;
+                pathFound = File.Exists(AppPath);
             }
             else
             {
@@ -165,12 +165,12 @@ namespace RDS_Updater
                 CloseConsole("Ошибка при получении версии. Выход");
             }
             Console.WriteLine("Версия файла на сервере: " + LatestVersion);
-            if (Conversions.ToInteger(Strings.Replace(FileVer, ".", "", 1, -1, Constants.vbBinaryCompare)) < Conversions.ToInteger(Strings.Replace(LatestVersion, ".", "", 1, -1, Constants.vbBinaryCompare)))
+            if (new Version(FileVer) < new Version(LatestVersion))
             {
                 try
                 {
                     Console.WriteLine("Ожидание загрузки...");
-                    wc.DownloadFileCompleted += (a, b) => wc_DownloadCompleted();
+                    wc.DownloadFileCompleted += (a, b) => wc_DownloadCompleted(b);
                     wc.DownloadFileAsync(new Uri(UpdateEXEFileLink), filelocation);
                 }
                 catch (Exception ex)
@@ -185,9 +185,9 @@ namespace RDS_Updater
             Console.ReadLine();
         }
 
-        public static void wc_DownloadCompleted()
+        public static void wc_DownloadCompleted(System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if (DownloadBytes > 0L)
+            if (e.Error == null && !e.Cancelled && DownloadBytes > 0L)
             {
                 Console.WriteLine("");
                 Console.WriteLine("Получено " + DownloadBytes.ToString() + "bytes");
@@ -239,7 +239,14 @@ namespace RDS_Updater
             Console.WriteLine("Удаление исходного файла...");
             if (File.Exists(AppPath))
             {
-                File.Delete(AppPath);
+                try
+                {
+                    File.Delete(AppPath);
+                }
+                catch (Exception)
+                {
+                    CloseConsole("Ошибка удаления. Выход");
+                }
                 if (!File.Exists(AppPath))
                     Console.WriteLine("Удалён");
                 else
@@ -248,7 +255,14 @@ namespace RDS_Updater
                 }
 
                 Console.WriteLine("Перемещение файла...");
-                File.Move(filelocation, AppPath);
+                try
+                {
+                    File.Move(filelocation, AppPath);
+                }
+                catch (Exception)
+                {
+                    CloseConsole("Ошибка перемещения. Выход");
+                }
                 if (File.Exists(AppPath))
                 {
                     Console.WriteLine("Перемещён.");
@@ -287,7 +301,7 @@ namespace RDS_Updater
         {
             try
             {
-                DownloadBytes = e.TotalBytesToReceive;
+                DownloadBytes = e.BytesReceived;
                 Console.Write(".");
             }
             catch (Exception ex)
@@ -351,7 +365,7 @@ namespace RDS_Updater
             {
                 AppPath = RDS_Updater.My.MyProject.Application.Info.DirectoryPath + @"\RDS Shadow.exe";
                 Console.WriteLine("Ожидание загрузки...");
-                wc.DownloadFileCompleted += (a, b) => wc_DownloadNewFileCompleted();
+                wc.DownloadFileCompleted += (a, b) => wc_DownloadNewFileCompleted(b);
                 wc.DownloadFileAsync(new Uri(UpdateEXEFileLink), AppPath);
             }
             catch (Exception ex)
@@ -362,9 +376,9 @@ namespace RDS_Updater
             }
         }
 
-        public static void wc_DownloadNewFileCompleted()
+        public static void wc_DownloadNewFileCompleted(System.ComponentModel.AsyncCompletedEventArgs e)
         {
-            if (DownloadBytes > 0L)
+            if (e.Error == null && !e.Cancelled && DownloadBytes > 0L)
             {
                 Console.WriteLine("");
                 Console.WriteLine("Получено " + DownloadBytes.ToString() + "bytes");
@@ -372,6 +386,7 @@ namespace RDS_Updater
             }
             else
             {
+                File.Delete(AppPath);
                 CloseConsole("Ошибка при загрузки файла. Выход");
             }
 
