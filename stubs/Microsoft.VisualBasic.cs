@@ -1,7 +1,6 @@
 // Stand-in for the Visual Basic runtime (Microsoft.VisualBasic.dll), which Debian's Mono lacks:
 // only the members that RDS_Updater calls, with Visual Basic's behaviour (1-based positions, Nothing as "").
 using System;
-using System.Globalization;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -47,20 +46,6 @@ namespace Microsoft.VisualBasic
 
 namespace Microsoft.VisualBasic.CompilerServices
 {
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class StandardModuleAttribute : Attribute { }
-
-    public sealed class Operators
-    {
-        public static int CompareString(string Left, string Right, bool TextCompare)
-        {
-            int result = TextCompare
-                ? string.Compare(Left ?? "", Right ?? "", CultureInfo.CurrentCulture, CompareOptions.IgnoreCase | CompareOptions.IgnoreKanaType | CompareOptions.IgnoreWidth)
-                : string.CompareOrdinal(Left ?? "", Right ?? "");
-            return Math.Sign(result);
-        }
-    }
-
     public sealed class Conversions
     {
         public static char ToChar(string Value)

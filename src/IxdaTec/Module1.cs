@@ -11,8 +11,7 @@ using Microsoft.VisualBasic.CompilerServices;
 
 namespace RDS_Updater
 {
-    [Microsoft.VisualBasic.CompilerServices.StandardModule]
-    sealed class Module1
+    static class Module1
     {
 
         // Vars
@@ -107,7 +106,7 @@ namespace RDS_Updater
                     Console.Write("-");
                     InitArgs = Console.ReadLine();
 
-                    if (Operators.CompareString(InitArgs, "", false) == 0)
+                    if (string.IsNullOrEmpty(InitArgs))
                         InitArgs = RDS_Updater.My.MyProject.Application.Info.DirectoryPath + @"\RDS Shadow.exe";
 
                     // проверка файла
@@ -280,7 +279,7 @@ namespace RDS_Updater
                     string windowTitle = "RDS Shadow";
                     while (FindWindow(className, windowTitle) == IntPtr.Zero)
                     {
-                        LoadingCounter = checked(LoadingCounter + 1L);
+                        LoadingCounter++;
                         Console.Write(".");
                         Thread.Sleep(25);
                         if (LoadingCounter == 1000L)
@@ -406,7 +405,7 @@ namespace RDS_Updater
                 string windowTitle = "RDS Shadow";
                 while (FindWindow(className, windowTitle) == IntPtr.Zero)
                 {
-                    LoadingCounter = checked(LoadingCounter + 1L);
+                    LoadingCounter++;
                     Console.Write(".");
                     Thread.Sleep(25);
                     if (LoadingCounter == 1000L)
@@ -419,7 +418,6 @@ namespace RDS_Updater
         }
 
         // Выход
-        [MethodImpl(MethodImplOptions.NoInlining | MethodImplOptions.NoOptimization)]
         public static void CloseConsole(string CloseText)
         {
             Console.WriteLine(CloseText);
@@ -437,7 +435,7 @@ namespace RDS_Updater
                 return "-";
 
             var strArray = str.Split(Conversions.ToChar(del));
-            return strArray[checked(pos - 1)];
+            return strArray[pos - 1];
         }
     }
 }
