@@ -174,7 +174,7 @@ namespace RDS_Updater
                 }
                 catch (Exception ex)
                 {
-                    var Err = ex; Console.WriteLine(Err.Message);
+                    Console.WriteLine(ex.Message);
                 }
             }
             else
@@ -305,14 +305,13 @@ namespace RDS_Updater
             }
             catch (Exception ex)
             {
-                var Err = ex; Interaction.MsgBox("ERROR WebClient_DownloadProgressChanged: " + Err.Message, MsgBoxStyle.OkOnly);
+                Interaction.MsgBox("ERROR WebClient_DownloadProgressChanged: " + ex.Message, MsgBoxStyle.OkOnly);
             }
         }
 
         // Закрытие программы
         public static sbyte CloseWindowByTitle(string Title)
         {
-            sbyte tempCloseWindowByTitle = 0;
             try
             {
                 // Посмотреть запущена ли программа
@@ -325,7 +324,6 @@ namespace RDS_Updater
                 // Получить Handle программы
                 int parentHandle = 0;
                 int childHandle = 0;
-                className = null;
                 var hw = FindWindowEx(parentHandle, childHandle, className, Title);
 
                 // Закрыть приложение
@@ -334,14 +332,12 @@ namespace RDS_Updater
                     return 1;
                 }
 
-                tempCloseWindowByTitle = -1; // не получилось
+                return -1; // не получилось
             }
             catch (Exception)
             {
-                tempCloseWindowByTitle = -1;
+                return -1;
             }
-
-            return tempCloseWindowByTitle;
         }
 
         // Скачать новый файл
@@ -369,8 +365,7 @@ namespace RDS_Updater
             }
             catch (Exception ex)
             {
-                var Err = ex;
-                Console.WriteLine(Err.Message);
+                Console.WriteLine(ex.Message);
                 CloseConsole("Ошибка при загрузки файла. Выход");
             }
         }
