@@ -192,8 +192,8 @@ namespace RDS_Updater
                 Console.WriteLine("Получено " + DownloadBytes.ToString() + "bytes");
                 Console.WriteLine("Сохранено как: " + filelocation);
                 Console.WriteLine("Закрытие приложения...");
-                sbyte restultclose = CloseWindowByTitle("RDS Shadow");
-                switch (restultclose)
+                sbyte closeResult = CloseWindowByTitle("RDS Shadow");
+                switch (closeResult)
                 {
                     case 0:
                         {
